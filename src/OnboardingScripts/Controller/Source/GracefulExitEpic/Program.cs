@@ -137,7 +137,7 @@ namespace EpicGracefulExit
                                     if (matches_count > 0)
                                     {
                                         timeStampGroups = matches[matches_count - 1].Groups;
-                                        lastSyncStatusGameId = timeStampGroups[2].Value;
+                                        lastSyncStatusGameId = timeStampGroups[4].Value;
                                         lastSyncTimestamp = timeStampGroups[1].Value;
                                         startSearchIndex += timeStampGroups[0].Index;
                                         var gameId = timeStampGroups[4].Value;
@@ -180,8 +180,8 @@ namespace EpicGracefulExit
                                     if (matches_count > 0)
                                     {
                                         timeStampGroups = matches[matches_count - 1].Groups;
-                                        lastSyncStatusGameId = timeStampGroups[3].Value;
-                                        lastSyncStatusStatus = timeStampGroups[2].Value;
+                                        lastSyncStatusGameId = timeStampGroups[4].Value;
+                                        lastSyncStatusStatus = timeStampGroups[3].Value;
                                         lastSyncTimestamp = timeStampGroups[1].Value;
                                         startSearchIndex += timeStampGroups[0].Index;
 
