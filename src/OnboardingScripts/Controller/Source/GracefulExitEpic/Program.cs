@@ -29,14 +29,14 @@ namespace EpicGracefulExit
             Log("LOG_PATH: " + LogPath);
             int retValue = 8; // 0 sucessfully finished, 6 - failed to delete RememberMe block, 7 - EAC error popup closed, 8 - no cloud sync found
 
-            string appdata = Environment.GetEnvironmentVariable("USERPROFILE");
-            Log("USERPROFILE: " + appdata);
-            bool needForgetEpicUser = true;
+            string userProfile = Environment.GetEnvironmentVariable("USERPROFILE");
+            Log("USERPROFILE: " + userProfile);
+            bool keepEpicUser = true;
 
             if (args.Length > 0 && args[0] == "forget_user")
             {
                 Log("FORGET EPIC USER: YES");
-                needForgetEpicUser = false;
+                keepEpicUser = false;
             }
             else
             {
@@ -256,7 +256,7 @@ namespace EpicGracefulExit
 
                 if (configText.Contains("[RememberMe]"))
                 {
-                    if (!needForgetEpicUser)
+                    if (!keepEpicUser)
                     {
                         Log("[RememberMe] block exists in the config");
 
