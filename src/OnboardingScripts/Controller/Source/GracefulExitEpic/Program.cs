@@ -140,9 +140,8 @@ namespace EpicGracefulExit
                                         lastSyncStatusGameId = timeStampGroups[4].Value;
                                         lastSyncTimestamp = timeStampGroups[1].Value;
                                         startSearchIndex += timeStampGroups[0].Index;
-                                        var gameId = timeStampGroups[4].Value;
 
-                                        Log("Epic Cloud Sync for game " + gameId + " found at: " + lastSyncTimestamp + ". Tracking status...");
+                                        Log("Epic Cloud Sync for game " + lastSyncStatusGameId + " found at: " + lastSyncTimestamp + ". Tracking status...");
                                         isSyncingNow = true;
                                         break;
                                     }
@@ -296,7 +295,7 @@ namespace EpicGracefulExit
             if (hwnd.ToInt64() != 0)
             {
                 Log("Detected EAC error popup. Sending WM_CLOSE...");
-                int result = SendMessage(hwnd, WM_CLOSE, 0, 0);
+                SendMessage(hwnd, WM_CLOSE, 0, 0);
                 return true;
             }
 
@@ -378,11 +377,10 @@ namespace EpicGracefulExit
 
         public static void Log(String log_string)
         {
-            String local_log_path = LogPath;
             try
             {
                 using (StreamWriter writer = new StreamWriter(new FileStream(
-                    local_log_path + "\\automated_exit.log",
+                    LogPath + "\\automated_exit.log",
                     FileMode.Append,
                     FileAccess.Write,
                     FileShare.ReadWrite)))
@@ -392,9 +390,9 @@ namespace EpicGracefulExit
             }
             catch (IOException)
             {
-                if (!File.Exists(local_log_path + "\\automated_exit.log"))
+                if (!File.Exists(LogPath + "\\automated_exit.log"))
                 {
-                    File.Create(local_log_path + "\\automated_exit.log");
+                    File.Create(LogPath + "\\automated_exit.log");
                 }
             }
         }
